@@ -154,8 +154,9 @@ namespace GpuTool.Simple {
   }
   public object State(){return engine.State("");}public void CheckIdle(){if((DateTime.UtcNow-LastRequest).TotalSeconds>180&&!IdleDisconnected){engine.Action("stop",new Dictionary<string,object>(),"");engine.Action("disconnect",new Dictionary<string,object>(),"");IdleDisconnected=true;}}
   async Task Accept(){
-   // Dispose stops the listener, which ends the pending accept with one of these exceptions.
-   while(!closing){TcpClient client;try{client=await listener.AcceptTcpClientAsync();}catch(ObjectDisposedException){break;}catch(SocketException){if(closing)break;throw;}
+   // Dispose stops the listener, which ends the pending accept with one of these exceptions; any
+   // other socket error, such as a client that reset while it waited, loses only that connection.
+   while(!closing){TcpClient client;try{client=await listener.AcceptTcpClientAsync();}catch(ObjectDisposedException){break;}catch(SocketException){if(closing)break;continue;}
     // Connections beyond the 8 slots are closed at once; each slot is released when its handler
     // ends.
     if(!clients.Wait(0)){client.Close();continue;}_=Task.Run(delegate{
