@@ -33,14 +33,14 @@ namespace GpuTool.Simple {
      if(!args.Contains("--test-mode"))throw new ArgumentException("Explicit simulation test mode required");
      // Each flag's value is the argument right after it.
      string data=args[Array.IndexOf(args,"--data-dir")+1],ready=args[Array.IndexOf(args,"--ready-file")+1];
-     using(LocalBridge h=new LocalBridge(data,true)){
+     using(LocalBridge host=new LocalBridge(data,true)){
       ManualResetEvent quit=new ManualResetEvent(false);
-      h.ShutdownRequested+=delegate{quit.Set();};
+      host.ShutdownRequested+=delegate{quit.Set();};
       ThreadPool.QueueUserWorkItem(delegate{Console.ReadLine();quit.Set();});
-      h.Start();
+      host.Start();
       // The ready file is written only after Start, because Origin and the port exist only once
       // the listener is bound.
-      File.WriteAllText(ready,new JavaScriptSerializer().Serialize(new{origin=h.Origin,token=h.Token,website=h.WebsiteUrl,pid=Process.GetCurrentProcess().Id}));
+      File.WriteAllText(ready,new JavaScriptSerializer().Serialize(new{origin=host.Origin,token=host.Token,website=host.WebsiteUrl,pid=Process.GetCurrentProcess().Id}));
       quit.WaitOne();
      }return 0;
     }
@@ -92,7 +92,7 @@ namespace GpuTool.Simple {
   public TrayContext(string openName,string exitName){
    // Reading Handle creates the window on the UI thread so BeginInvoke works later from listener
    // threads.
-   IntPtr force=ui.Handle;
+   _=ui.Handle;
    open=new EventWaitHandle(false,EventResetMode.AutoReset,openName);exit=new EventWaitHandle(false,EventResetMode.AutoReset,exitName);
    host=new LocalBridge(Web.Entry.DataDirectory,false);
    host.Start();
